@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SolviRel;
+
+public partial class App : Application
+{
+}
