@@ -188,6 +188,7 @@ public partial class MainWindow : Window
     {
         try
         {
+            _state = State.Connecting;   // 下载期间挡住再次点击连接
             Mouse.OverrideCursor = Cursors.Wait;
             StatusText.Text = "下载内核中...";
             await SingBoxService.DownloadCoreAsync(node.ConsoleHost, msg => Dispatcher.Invoke(() => StatusText.Text = msg));
@@ -202,6 +203,7 @@ public partial class MainWindow : Window
         }
         finally
         {
+            _state = State.Disconnected;
             Mouse.OverrideCursor = null;
             RefreshUI();
         }
