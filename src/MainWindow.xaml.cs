@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         try
         {
             await _core.StartAsync(node, !node.IsPublic && _settings.SmartRouting);
-            SystemProxy.Enable(17921);
+            SystemProxy.Enable(SingBoxService.ProxyPort);
             _state = State.Connected;
         }
         catch (Exception ex)
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, "下载失败：" + ex.Message + $"\n\n可在浏览器打开 http://{node.ConsoleHost}:{8090}/download/ " +
+            MessageBox.Show(this, "下载失败：" + ex.Message + $"\n\n可在浏览器打开 http://{node.ConsoleHost}:{SingBoxService.ConsolePort}/download/ " +
                             "手动下载 sing-box.exe，放到本程序同目录后再连接。",
                 "下载失败", MessageBoxButton.OK, MessageBoxImage.Error);
             return false;
